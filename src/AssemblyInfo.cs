@@ -1,0 +1,14 @@
+using System.Reflection;
+using System.Resources;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+[assembly: System.Resources.NeutralResourcesLanguage("en-US")]
+[assembly: AssemblyTitle("Bakugan: Battle Brawlers Uninstaller")]
+[assembly: AssemblyDescription("Removes Bakugan Battle Brawlers installed files.")]
+[assembly: AssemblyProduct("Bakugan Battle Brawlers")]
+[assembly: AssemblyCompany("Zalrator Recompilation")]
+[assembly: AssemblyCopyright("Copyright (C) 2026")]
+[assembly: AssemblyVersion("1.5.2.7")]
+[assembly: AssemblyFileVersion("1.5.2.7")]
+[assembly: ComVisible(false)]
