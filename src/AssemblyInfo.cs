@@ -12,3 +12,5 @@ using System.Runtime.InteropServices;
 [assembly: AssemblyVersion("1.5.2.7")]
 [assembly: AssemblyFileVersion("1.5.2.7")]
 [assembly: ComVisible(false)]
+// The tests reach the internal Program, Loc and UninstallForm classes.
+[assembly: InternalsVisibleTo("Uninstall.Tests")]
