@@ -195,10 +195,8 @@ namespace BakuganUninstaller.Tests
             string outside = Path.Combine(this.scratch, "outside");
             Directory.CreateDirectory(outside);
             File.WriteAllText(Path.Combine(outside, "t.txt"), "t");
-            string fileLink = Path.Combine(this.install, "assets", "t.txt");
-            string dirLink = Path.Combine(this.install, "shaders", "outside");
-            Run("ln", "-s \"" + Path.Combine(outside, "t.txt") + "\" \"" + fileLink + "\"");
-            Run("ln", "-s \"" + outside + "\" \"" + dirLink + "\"");
+            string fileLink = Link(Path.Combine(outside, "t.txt"), Path.Combine(this.install, "assets", "t.txt"));
+            string dirLink = Link(outside, Path.Combine(this.install, "shaders", "outside"));
             File.SetAttributes(Path.Combine(this.install, "assets/sub/b.bin"), FileAttributes.ReadOnly);
 
             Program.RemoveInstalledFiles(this.install, null);
@@ -285,11 +283,15 @@ namespace BakuganUninstaller.Tests
             }
         }
 
-        private string LinkTo(string target)
+        private static string Link(string target, string link)
         {
-            string link = Path.Combine(this.scratch, "link");
             Run("ln", "-s \"" + target + "\" \"" + link + "\"");
             return link;
+        }
+
+        private string LinkTo(string target)
+        {
+            return Link(target, Path.Combine(this.scratch, "link"));
         }
 
         private bool ShortcutsAndEntryRemain()
