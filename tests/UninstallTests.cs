@@ -67,7 +67,7 @@ namespace BakuganUninstaller.Tests
         public void SilentRunRemovesGameFilesAndRefusesALinkedFolder()
         {
             File.Copy(typeof(Program).Assembly.Location, Path.Combine(this.install, "Uninstall.exe"), true);
-            string link = this.LinkTo(this.install);
+            string link = this.LinkToInstall();
 
             Assert.Equal(1, Run("mono", "\"" + Path.Combine(link, "Uninstall.exe") + "\" /S"));
             this.AssertNothingRemoved();
@@ -90,7 +90,7 @@ namespace BakuganUninstaller.Tests
         [Fact]
         public void DialogRefusesALinkedFolderAndStaysOpen()
         {
-            string link = this.LinkTo(this.install);
+            string link = this.LinkToInstall();
             var form = new UninstallForm(link, Path.Combine(link, "Uninstall.exe"));
 
             Assert.True(ClickThrough(form, "uninstallBtn"));
@@ -176,7 +176,7 @@ namespace BakuganUninstaller.Tests
                 Path.Combine(save, "inner"),
                 local,
                 Path.GetDirectoryName(local),
-                Path.Combine(this.LinkTo(this.install), "assets")
+                Path.Combine(this.LinkToInstall(), "assets")
             };
             foreach (string dir in unsafeDirs)
                 Assert.Throws<InvalidOperationException>(() => Program.ExecuteUninstall(dir, null, null));
@@ -289,9 +289,9 @@ namespace BakuganUninstaller.Tests
             return link;
         }
 
-        private string LinkTo(string target)
+        private string LinkToInstall()
         {
-            return Link(target, Path.Combine(this.scratch, "link"));
+            return Link(this.install, Path.Combine(this.scratch, "link"));
         }
 
         private bool ShortcutsAndEntryRemain()
