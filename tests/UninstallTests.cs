@@ -80,8 +80,17 @@ namespace BakuganUninstaller.Tests
         public void DialogUninstallRemovesGameFilesAndCloses()
         {
             var form = new UninstallForm(this.install, Path.Combine(this.install, "Uninstall.exe"));
+            // Closing the window while the worker runs, as the title-bar close box does, must
+            // leave it open until the run completes.
+            bool closedMidRun = true;
+            Field<Button>(form, "uninstallBtn").Click += delegate
+            {
+                form.Close();
+                closedMidRun = form.IsDisposed;
+            };
 
             Assert.False(ClickThrough(form, "uninstallBtn"));
+            Assert.False(closedMidRun);
             Assert.Equal("Uninstallation complete.", Field<Label>(form, "status").Text);
             Assert.True(form.IsDisposed);
             this.AssertGameRemoved();

@@ -126,6 +126,13 @@ namespace BakuganUninstaller
                     MessageBoxIcon.Information);
                 Close();
             };
+            this.FormClosing += delegate(object sender, FormClosingEventArgs e)
+            {
+                // The worker has no cancellation, so the title-bar close box would end the
+                // process mid-deletion. The window stays open until the run completes.
+                if (this.worker.IsBusy)
+                    e.Cancel = true;
+            };
         }
 
         private void BeginUninstall()
