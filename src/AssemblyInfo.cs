@@ -9,8 +9,8 @@ using System.Runtime.InteropServices;
 [assembly: AssemblyProduct("Bakugan Battle Brawlers")]
 [assembly: AssemblyCompany("Zalrator Recompilation")]
 [assembly: AssemblyCopyright("Copyright (C) 2026")]
-[assembly: AssemblyVersion("1.5.2.7")]
-[assembly: AssemblyFileVersion("1.5.2.7")]
+[assembly: AssemblyVersion(ReleaseMetadata.Version)]
+[assembly: AssemblyFileVersion(ReleaseMetadata.Version)]
 [assembly: ComVisible(false)]
 // The tests reach the internal Program, Loc and UninstallForm classes.
 [assembly: InternalsVisibleTo("Uninstall.Tests")]

@@ -1,5 +1,5 @@
 /// <summary>
-/// Holds the same value as AssemblyVersion; keep them matching.
+/// The assembly version attributes in AssemblyInfo.cs take their value from here.
 /// </summary>
 internal static class ReleaseMetadata
 {
