@@ -3,7 +3,7 @@ using System.Resources;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
-[assembly: System.Resources.NeutralResourcesLanguage("en-US")]
+[assembly: NeutralResourcesLanguage("en-US")]
 [assembly: AssemblyTitle("Bakugan: Battle Brawlers Uninstaller")]
 [assembly: AssemblyDescription("Removes Bakugan Battle Brawlers installed files.")]
 [assembly: AssemblyProduct("Bakugan Battle Brawlers")]

@@ -97,7 +97,7 @@ namespace BakuganUninstaller
             }
 
             // The install folder is taken to be the folder holding this executable.
-            string exe = Path.GetFullPath(System.Windows.Forms.Application.ExecutablePath);
+            string exe = Path.GetFullPath(Application.ExecutablePath);
             string dir = Path.GetDirectoryName(exe);
 
             if (silent)
@@ -116,9 +116,9 @@ namespace BakuganUninstaller
             }
 
             SetProcessDPIAware();
-            System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-            System.Windows.Forms.Application.Run(new UninstallForm(dir, exe));
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new UninstallForm(dir, exe));
         }
 
         /// <summary>
